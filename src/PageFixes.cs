@@ -177,6 +177,14 @@ namespace WhereToDie
             }
         }
 
+        /// <summary>The Anima Harvester is defeated: the run's flag, or the
+        /// progression controller's state.</summary>
+        internal static bool HarvesterDefeated()
+        {
+            var progression = DLC4ProgressionController.instance;
+            return Run.instance.GetEventFlag(ReaperDefeatedFlag) || (progression && progression.ReaperBossDefeated);
+        }
+
         /// <summary>Once the Anima Harvester is defeated, a flag keeps the
         /// Soulbound Threshold closed. Until Terminal Lucidity is entered, the
         /// flag is reset so the Threshold can be reached again.</summary>
@@ -189,8 +197,7 @@ namespace WhereToDie
             }
 
             var progression = DLC4ProgressionController.instance;
-            bool harvesterDefeated = run.GetEventFlag(ReaperDefeatedFlag) || (progression && progression.ReaperBossDefeated);
-            if (!harvesterDefeated)
+            if (!HarvesterDefeated())
             {
                 return;
             }

@@ -1,3 +1,4 @@
+using RoR2;
 using RoR2.Items;
 using RoR2.UI;
 using System;

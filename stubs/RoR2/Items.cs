@@ -1,0 +1,272 @@
+// Stand-in for Risk of Rain 2 (RoR2.dll): items, key items and pickups, inventories, players, the N'tormat's spells and their HUD icon.
+using RoR2.Items;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace RoR2
+{
+    public enum ItemIndex { None = -1 }
+    public enum KeyItemIndex { None = -1 }
+    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, Special }
+
+    public class ItemDef : ScriptableObject
+    {
+        public ItemIndex itemIndex;
+        public ItemTier tier;
+    }
+
+    public class BuffDef : ScriptableObject
+    {
+    }
+
+    public class CursedBookSpellDef : ScriptableObject
+    {
+        public int spellIndex;
+        public ItemDef itemDef, consumedItemDef, cooldownItemDef;
+    }
+
+    public static class ItemCatalog
+    {
+        public static readonly ItemDef[] allItemDefs =
+        {
+            DLC4Content.Items.PageDie, DLC4Content.Items.PageDieConsumed, DLC4Content.Items.PageDieCooldown,
+            new ItemDef { name = "PageOther", itemIndex = (ItemIndex)3, tier = ItemTier.Special },
+        };
+    }
+
+    public class KeyItemDef : ScriptableObject
+    {
+        public KeyItemIndex keyItemIndex;
+
+        public static void AttemptGrant(ref PickupDef.GrantContext context) => On.RoR2.KeyItemDef.Chain((ref PickupDef.GrantContext c) =>
+        {
+            var keyItem = PickupCatalog.GetPickupDef(c.pickupIndex).keyItemIndex;
+            if (c.body && keyItem != KeyItemIndex.None)
+            {
+                c.body.inventory.keyItemIndex = keyItem;
+            }
+        })(ref context);
+    }
+
+    public static class DLC4Content
+    {
+        public static class Items
+        {
+            public static readonly ItemDef PageDie = new ItemDef { name = "PageDie", itemIndex = (ItemIndex)0, tier = ItemTier.Special };
+            public static readonly ItemDef PageDieConsumed = new ItemDef { name = "PageDieConsumed", itemIndex = (ItemIndex)1, tier = ItemTier.NoTier };
+            public static readonly ItemDef PageDieCooldown = new ItemDef { name = "PageDieCooldown", itemIndex = (ItemIndex)2, tier = ItemTier.NoTier };
+        }
+
+        public static class KeyItems
+        {
+            public static readonly KeyItemDef CursedBook = new KeyItemDef { name = "CursedBook", keyItemIndex = 0 };
+        }
+
+        public static class Buffs
+        {
+            public static readonly BuffDef CursedBookReadyForSacrifice = new BuffDef { name = "CursedBookReadyForSacrifice" };
+        }
+
+        public static class CursedBookSpells
+        {
+            public static readonly CursedBookSpellDef Die = new CursedBookSpellDef
+            {
+                name = "Die", spellIndex = 0, itemDef = Items.PageDie, consumedItemDef = Items.PageDieConsumed, cooldownItemDef = Items.PageDieCooldown,
+            };
+        }
+    }
+
+    public struct PickupIndex
+    {
+        const int KeyItemOffset = 1000;
+        public readonly int value;
+        public PickupIndex(int value) { this.value = value; }
+        internal KeyItemIndex keyItemIndex => value >= KeyItemOffset ? (KeyItemIndex)(value - KeyItemOffset) : KeyItemIndex.None;
+        internal static PickupIndex Of(KeyItemIndex keyItem) => new PickupIndex(KeyItemOffset + (int)keyItem);
+    }
+
+    public class PickupDef
+    {
+        public KeyItemIndex keyItemIndex = KeyItemIndex.None;
+
+        public struct GrantContext
+        {
+            public CharacterBody body;
+            public PickupIndex pickupIndex;
+        }
+    }
+
+    public static class PickupCatalog
+    {
+        public static PickupIndex FindPickupIndex(ItemIndex itemIndex) => new PickupIndex((int)itemIndex);
+        public static PickupIndex FindPickupIndex(KeyItemIndex keyItemIndex) => PickupIndex.Of(keyItemIndex);
+        public static PickupDef GetPickupDef(PickupIndex pickupIndex) => new PickupDef { keyItemIndex = pickupIndex.keyItemIndex };
+    }
+
+    public class Inventory : MonoBehaviour
+    {
+        readonly Dictionary<ItemIndex, int> counts = new Dictionary<ItemIndex, int>();
+        public KeyItemIndex keyItemIndex = KeyItemIndex.None;
+
+        public int GetItemCountPermanent(ItemDef item) => counts.TryGetValue(item.itemIndex, out int count) ? count : 0;
+        public int GetItemCountEffective(ItemDef item) => GetItemCountPermanent(item);
+        public void GiveItemPermanent(ItemDef item, int count) => counts[item.itemIndex] = GetItemCountPermanent(item) + count;
+        public void RemoveItemPermanent(ItemDef item, int count) => counts[item.itemIndex] = System.Math.Max(0, GetItemCountPermanent(item) - count);
+
+        public enum ItemTransformationTypeIndex { Default }
+
+        public struct ItemTransformation
+        {
+            public ItemIndex originalItemIndex, newItemIndex;
+            public int maxToTransform;
+            public ItemTransformationTypeIndex transformationType;
+
+            public struct TryTransformResult
+            {
+                public int totalTransformed;
+            }
+
+            public bool TryTransform(Inventory inventory, out TryTransformResult result)
+            {
+                int count = inventory.counts.TryGetValue(originalItemIndex, out int held) ? held : 0;
+                result = new TryTransformResult { totalTransformed = System.Math.Min(count, maxToTransform) };
+                inventory.counts[originalItemIndex] = count - result.totalTransformed;
+                inventory.counts[newItemIndex] = (inventory.counts.TryGetValue(newItemIndex, out int had) ? had : 0) + result.totalTransformed;
+                return result.totalTransformed > 0;
+            }
+        }
+    }
+
+    public class CharacterBody : MonoBehaviour
+    {
+        readonly HashSet<BuffDef> buffs = new HashSet<BuffDef>();
+        public CharacterMaster master;
+        public Inventory inventory => master ? master.inventory : null;
+        public Vector3 corePosition => transform.position;
+        public bool HasBuff(BuffDef buff) => buffs.Contains(buff);
+        public void AddBuff(BuffDef buff) => buffs.Add(buff);
+        public void RemoveBuff(BuffDef buff) => buffs.Remove(buff);
+    }
+
+    public class CharacterMaster : MonoBehaviour
+    {
+        CharacterBody body;
+        public Inventory inventory => GetComponent<Inventory>();
+        public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
+        public CharacterBody GetBody() => body;
+
+        public CharacterBody SpawnBody(Vector3 position)
+        {
+            var bodyObject = new GameObject(name + "Body");
+            bodyObject.transform.position = position;
+            body = bodyObject.AddComponent<CharacterBody>();
+            body.master = this;
+            bodyObject.AddComponent<CursedBookBodyBehavior>();
+            return body;
+        }
+    }
+
+    public class PlayerCharacterMasterController : MonoBehaviour
+    {
+        static readonly List<PlayerCharacterMasterController> list = new List<PlayerCharacterMasterController>();
+        public static IReadOnlyList<PlayerCharacterMasterController> instances => list;
+        public CharacterMaster master => GetComponent<CharacterMaster>();
+        public string GetDisplayName() => name;
+        void OnEnable() => list.Add(this);
+        void OnDisable() => list.Remove(this);
+    }
+
+    public class LocalUser
+    {
+        public CharacterMaster cachedMaster;
+        public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
+    }
+
+    public static class LocalUserManager
+    {
+        public static readonly List<LocalUser> localUsersList = new List<LocalUser>();
+        public static LocalUser GetFirstLocalUser() => localUsersList.FirstOrDefault();
+    }
+
+    public class DLC4ProgressionController : MonoBehaviour
+    {
+        public static DLC4ProgressionController instance { get; private set; }
+        public bool ReaperBossDefeated => NetworkreaperBossDefeated;
+        public bool NetworkreaperBossDefeated { get; set; }
+        public CatastropheProvider catastropheProvider => GetComponent<CatastropheProvider>();
+        void OnEnable() => instance = this;
+        void OnDisable() => instance = instance == this ? null : instance;
+    }
+
+    public class CatastropheProvider : MonoBehaviour
+    {
+        public bool NetworkhasSpawnedMajorCatastrophe { get; set; }
+        public bool NetworkshouldDoMajorCatastrophe { get; set; }
+    }
+}
+
+namespace RoR2.Items
+{
+    public class CursedBookBodyBehavior : MonoBehaviour
+    {
+        public CharacterBody body => GetComponent<CharacterBody>();
+
+        public class SpellSlot
+        {
+            readonly CursedBookBodyBehavior owner;
+            readonly CursedBookSpellDef spell;
+            public SpellSlot(CursedBookBodyBehavior owner, CursedBookSpellDef spell) { this.owner = owner; this.spell = spell; }
+            public int spellIndex => spell.spellIndex;
+            public bool isConsumed => owner.body.inventory.GetItemCountEffective(spell.itemDef) == 0;
+        }
+
+        // The game's ritual: the Die spell cast while ready for the sacrifice, in the first zone of instanceList that holds the body.
+        public bool PerformSacrifice()
+        {
+            var die = DLC4Content.CursedBookSpells.Die;
+            var inventory = body.inventory;
+            bool unused = inventory.GetItemCountEffective(die.itemDef) > 0;
+            var zone = CursedBookSacrificeZone.instanceList.FirstOrDefault(z => z && z.enabled && z.GetComponent<IZone>() is IZone shape
+                && shape.IsInBounds(body.corePosition) && (unused || z.behaviour != CursedBookSacrificeZone.Behaviour.OnlyUnused));
+            if (!body.HasBuff(DLC4Content.Buffs.CursedBookReadyForSacrifice) || !zone || !unused && inventory.GetItemCountEffective(die.consumedItemDef) == 0)
+            {
+                return false;
+            }
+            zone.OnTriggered?.Invoke();
+            if (unused)
+            {
+                inventory.RemoveItemPermanent(die.itemDef, 1);
+                inventory.GiveItemPermanent(die.consumedItemDef, 1);
+                inventory.GiveItemPermanent(die.cooldownItemDef, 1);
+            }
+            var destination = zone.Destination();
+            var progression = DLC4ProgressionController.instance;
+            if (destination.cachedName == "champrush" && (Run.instance.GetEventFlag("ReaperBossDefeated") || progression && progression.ReaperBossDefeated))
+            {
+                Destroy(gameObject);
+                return true;
+            }
+            Run.instance.AdvanceStage(destination);
+            return true;
+        }
+    }
+}
+
+namespace RoR2.UI
+{
+    public class CursedBookSpellSlotIcon : MonoBehaviour
+    {
+        CursedBookBodyBehavior.SpellSlot spellSlot;
+
+        void Update() => On.RoR2.UI.CursedBookSpellSlotIcon.Chain(self =>
+        {
+            var image = self.GetComponent<Image>();
+            if (image && self.spellSlot != null)
+            {
+                image.color = self.spellSlot.isConsumed ? new Color(0.4f, 0.4f, 0.4f) : new Color(1f, 1f, 1f);
+            }
+        })(this);
+    }
+}
