@@ -11,24 +11,19 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
-        public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = new Version(version); }
+        public readonly string GUID, Name, Version;
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string guid, DependencyFlags flags) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid, DependencyFlags flags) { }
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
         public string Location { get; set; }
     }
 
@@ -37,7 +32,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;
             new ManualLogSource("BepInEx").LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
             Logger = new ManualLogSource(metadata.Name);
@@ -131,13 +126,7 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
-        public event Action<string, object> LogEvent;
-
-        void Log(string level, object data)
-        {
-            Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-            LogEvent?.Invoke(level, data);
-        }
+        void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);

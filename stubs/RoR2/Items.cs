@@ -115,26 +115,19 @@ namespace RoR2
         public void GiveItemPermanent(ItemDef item, int count) => counts[item.itemIndex] = GetItemCountPermanent(item) + count;
         public void RemoveItemPermanent(ItemDef item, int count) => counts[item.itemIndex] = System.Math.Max(0, GetItemCountPermanent(item) - count);
 
-        public enum ItemTransformationTypeIndex { Default }
-
         public struct ItemTransformation
         {
             public ItemIndex originalItemIndex, newItemIndex;
             public int maxToTransform;
-            public ItemTransformationTypeIndex transformationType;
+            public int transformationType;
 
-            public struct TryTransformResult
-            {
-                public int totalTransformed;
-            }
-
-            public bool TryTransform(Inventory inventory, out TryTransformResult result)
+            public bool TryTransform(Inventory inventory, out int transformed)
             {
                 int count = inventory.counts.TryGetValue(originalItemIndex, out int held) ? held : 0;
-                result = new TryTransformResult { totalTransformed = System.Math.Min(count, maxToTransform) };
-                inventory.counts[originalItemIndex] = count - result.totalTransformed;
-                inventory.counts[newItemIndex] = (inventory.counts.TryGetValue(newItemIndex, out int had) ? had : 0) + result.totalTransformed;
-                return result.totalTransformed > 0;
+                transformed = System.Math.Min(count, maxToTransform);
+                inventory.counts[originalItemIndex] = count - transformed;
+                inventory.counts[newItemIndex] = (inventory.counts.TryGetValue(newItemIndex, out int had) ? had : 0) + transformed;
+                return transformed > 0;
             }
         }
     }

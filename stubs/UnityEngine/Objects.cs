@@ -61,16 +61,6 @@ namespace UnityEngine
             clone.name = source.name + "(Clone)";
             clone.transform.position = position;
             clone.transform.rotation = rotation;
-            foreach (var pair in map.Where(p => p.Key is Component))
-            {
-                foreach (var field in Fields(pair.Value.GetType()))
-                {
-                    if (field.GetValue(pair.Value) is Object value && map.TryGetValue(value, out var mapped))
-                    {
-                        field.SetValue(pair.Value, mapped);
-                    }
-                }
-            }
             clone.Sync();
             return (T)map[original];
         }
@@ -98,17 +88,6 @@ namespace UnityEngine
                 Clone(child.gameObject, clone.transform, map);
             }
             return clone;
-        }
-
-        static IEnumerable<FieldInfo> Fields(Type type)
-        {
-            for (; type != typeof(Component); type = type.BaseType)
-            {
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    yield return field;
-                }
-            }
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object => GameObject.Scene().SelectMany(g => g.components.OfType<T>()).ToArray();
@@ -204,7 +183,6 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         internal bool awoken, live;
 
         public GameObject gameObject { get; internal set; }
@@ -238,14 +216,10 @@ namespace UnityEngine
 
         internal void Call(string method)
         {
-            var type = GetType();
-            if (!methods.TryGetValue((type, method), out var info))
+            MethodInfo info = null;
+            for (var t = GetType(); info == null && t != typeof(Component); t = t.BaseType)
             {
-                for (var t = type; info == null && t != typeof(Component); t = t.BaseType)
-                {
-                    info = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                }
-                methods[(type, method)] = info;
+                info = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             }
             info?.Invoke(this, null);
         }
@@ -265,7 +239,6 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
     public class Transform : Component
