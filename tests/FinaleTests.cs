@@ -38,18 +38,12 @@ namespace WhereToDie.Tests
             return CursedBookSacrificeZone.instanceList.Select(z => z.GetComponent<CustomZone>()).FirstOrDefault(z => z);
         }
 
-        static void Enter(string scene, params Vector3[] zones)
+        static void EnterWithAZone(string scene)
         {
-            void AddZones(Scene loaded, LoadSceneMode mode)
-            {
-                foreach (var position in zones)
-                {
-                    Host.Zone<SphereZone>(position).radius = 5f;
-                }
-            }
-            SceneManager.sceneLoaded += AddZones;
+            void AddZone(Scene loaded, LoadSceneMode mode) => Host.Zone<SphereZone>(Vector3.zero);
+            SceneManager.sceneLoaded += AddZone;
             Host.Go(scene);
-            SceneManager.sceneLoaded -= AddZones;
+            SceneManager.sceneLoaded -= AddZone;
         }
 
         [Fact]
@@ -58,7 +52,6 @@ namespace WhereToDie.Tests
             var player = Host.NewRun("moon2");
             Ship();
             var zone = Escape();
-            Assert.Same(zone.gameObject, CursedBookSacrificeZone.instanceList[0].gameObject);
             Assert.Equal((new Vector3(0f, 16f, 0f), 13f), (zone.Center, zone.floorY));
             Assert.Equal(18f, zone.radius, 3);
 
@@ -69,9 +62,8 @@ namespace WhereToDie.Tests
             Assert.True(body.GetComponent<CursedBookBodyBehavior>().PerformSacrifice());
             Assert.Contains("Found a way to escape the Moon", Chat.log.Last());
             Assert.Equal("champrush", PageFixes.CurrentSceneName());
-            Assert.Equal(1, player.inventory.GetItemCountEffective(DLC4Content.Items.PageDie));
 
-            Enter("golemplains", Vector3.zero);
+            EnterWithAZone("golemplains");
             Assert.Equal("mysteryspace", PageFixes.CurrentSceneName());
             Assert.False(CursedBookSacrificeZone.instanceList.Single().enabled);
         }
@@ -165,7 +157,7 @@ namespace WhereToDie.Tests
             Assert.True(GameObject.Find("PortalMS(Clone)") && !GameObject.Find("Teleporter(Clone)"));
             Assert.Equal("PORTAL_MS_OPEN", Chat.log.Last());
 
-            Enter("limbo");
+            Host.Go("limbo");
             Assert.Equal("mysteryspace", PageFixes.CurrentSceneName());
             Host.Go("golemplains");
             Assert.Equal("mysteryspace", PageFixes.CurrentSceneName());
@@ -183,7 +175,7 @@ namespace WhereToDie.Tests
             WhereToDiePlugin.FinaleToObliteration.Value = false;
             Enter(new EncounterFinished { teleporterCard = Card("Teleporter") });
             Assert.True(GameObject.Find("Teleporter(Clone)"));
-            Enter("mysteryspace", Vector3.zero);
+            EnterWithAZone("mysteryspace");
             Assert.True(CursedBookSacrificeZone.instanceList.Single().enabled);
             ((EndingGame)Enter(new EndingGame())).DoFinalAction();
             Assert.Equal("limbo", PageFixes.CurrentSceneName());

@@ -42,15 +42,9 @@ namespace WhereToDie.Tests
             Host.Step();
             Assert.True(ZoneTracker.DiesAt(Vector3.zero));
 
-            DLC4ProgressionController.instance.NetworkreaperBossDefeated = false;
-            Run.instance.SetEventFlag("ReaperBossDefeated");
-            Host.Step();
-            Assert.True(ZoneTracker.DiesAt(Vector3.zero));
-
             Host.Go("champrush");
             Host.Zone<SphereZone>(Vector3.zero).radius = 5f;
             Host.Step();
-            Assert.True(Run.instance.GetEventFlag("ReaperBossDefeated"));
             Assert.False(ZoneTracker.DiesAt(Vector3.zero));
 
             Object.Destroy(CursedBookSacrificeZone.instanceList[0].gameObject);

@@ -65,7 +65,6 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigDefinition Definition { get; protected set; }
-        public string Description { get; protected set; }
         public object DefaultValue { get; protected set; }
         public abstract object BoxedValue { get; set; }
     }
@@ -78,7 +77,6 @@ namespace BepInEx.Configuration
         {
             Definition = definition;
             DefaultValue = value = defaultValue;
-            Description = description;
         }
 
         public event EventHandler SettingChanged;

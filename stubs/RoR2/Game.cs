@@ -46,7 +46,7 @@ namespace RoR2
     {
     }
 
-    public enum SceneType { Invalid = -1, Menu, Stage, Intermission }
+    public enum SceneType { Stage, Intermission }
 
     public class SceneDef : ScriptableObject
     {
@@ -132,7 +132,7 @@ namespace RoR2
         {
             foreach (var player in PlayerCharacterMasterController.instances)
             {
-                player.master.SpawnBody(Vector3.zero);
+                player.master.SpawnBody();
             }
             if (NetworkServer.active)
             {
@@ -198,7 +198,7 @@ namespace RoR2
             masterObject.AddComponent<Inventory>();
             var master = masterObject.AddComponent<CharacterMaster>();
             masterObject.AddComponent<PlayerCharacterMasterController>();
-            master.SpawnBody(Vector3.zero);
+            master.SpawnBody();
             if (local)
             {
                 LocalUserManager.localUsersList.Clear();

@@ -1,7 +1,7 @@
 // Stand-in for MMHOOK_RoR2 (MonoMod's On.* hooks): each game method runs its hooks, the last added outermost, around its orig.
 using System;
 
-namespace RoR2
+namespace On
 {
     internal static class HookChain
     {
@@ -73,7 +73,7 @@ namespace On.RoR2.UI
         public delegate void orig_Update(global::RoR2.UI.CursedBookSpellSlotIcon self);
         public delegate void hook_Update(orig_Update orig, global::RoR2.UI.CursedBookSpellSlotIcon self);
         public static event hook_Update Update;
-        internal static orig_Update Chain(orig_Update orig) => global::RoR2.HookChain.Wrap(Update, orig, (h, o) => s => h(o, s));
+        internal static orig_Update Chain(orig_Update orig) => HookChain.Wrap(Update, orig, (h, o) => s => h(o, s));
     }
 }
 
@@ -84,7 +84,7 @@ namespace On.EntityStates.Missions.ProvidenceBossEncounter
         public delegate void orig_OnEnter(global::EntityStates.Missions.ProvidenceBossEncounter.EncounterFinished self);
         public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.Missions.ProvidenceBossEncounter.EncounterFinished self);
         public static event hook_OnEnter OnEnter;
-        internal static orig_OnEnter Chain(orig_OnEnter orig) => global::RoR2.HookChain.Wrap(OnEnter, orig, (h, o) => s => h(o, s));
+        internal static orig_OnEnter Chain(orig_OnEnter orig) => HookChain.Wrap(OnEnter, orig, (h, o) => s => h(o, s));
     }
 }
 
@@ -95,6 +95,6 @@ namespace On.EntityStates.Interactables.MSObelisk
         public delegate void orig_DoFinalAction(global::EntityStates.Interactables.MSObelisk.EndingGame self);
         public delegate void hook_DoFinalAction(orig_DoFinalAction orig, global::EntityStates.Interactables.MSObelisk.EndingGame self);
         public static event hook_DoFinalAction DoFinalAction;
-        internal static orig_DoFinalAction Chain(orig_DoFinalAction orig) => global::RoR2.HookChain.Wrap(DoFinalAction, orig, (h, o) => s => h(o, s));
+        internal static orig_DoFinalAction Chain(orig_DoFinalAction orig) => HookChain.Wrap(DoFinalAction, orig, (h, o) => s => h(o, s));
     }
 }

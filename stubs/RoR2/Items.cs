@@ -3,13 +3,12 @@ using RoR2.Items;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace RoR2
 {
     public enum ItemIndex { None = -1 }
     public enum KeyItemIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, Special }
+    public enum ItemTier { NoTier, Special }
 
     public class ItemDef : ScriptableObject
     {
@@ -80,11 +79,8 @@ namespace RoR2
 
     public struct PickupIndex
     {
-        const int KeyItemOffset = 1000;
         public readonly int value;
         public PickupIndex(int value) { this.value = value; }
-        internal KeyItemIndex keyItemIndex => value >= KeyItemOffset ? (KeyItemIndex)(value - KeyItemOffset) : KeyItemIndex.None;
-        internal static PickupIndex Of(KeyItemIndex keyItem) => new PickupIndex(KeyItemOffset + (int)keyItem);
     }
 
     public class PickupDef
@@ -101,8 +97,8 @@ namespace RoR2
     public static class PickupCatalog
     {
         public static PickupIndex FindPickupIndex(ItemIndex itemIndex) => new PickupIndex((int)itemIndex);
-        public static PickupIndex FindPickupIndex(KeyItemIndex keyItemIndex) => PickupIndex.Of(keyItemIndex);
-        public static PickupDef GetPickupDef(PickupIndex pickupIndex) => new PickupDef { keyItemIndex = pickupIndex.keyItemIndex };
+        public static PickupIndex FindPickupIndex(KeyItemIndex keyItemIndex) => new PickupIndex(1000 + (int)keyItemIndex);
+        public static PickupDef GetPickupDef(PickupIndex index) => new PickupDef { keyItemIndex = index.value >= 1000 ? (KeyItemIndex)(index.value - 1000) : KeyItemIndex.None };
     }
 
     public class Inventory : MonoBehaviour
@@ -110,7 +106,8 @@ namespace RoR2
         readonly Dictionary<ItemIndex, int> counts = new Dictionary<ItemIndex, int>();
         public KeyItemIndex keyItemIndex = KeyItemIndex.None;
 
-        public int GetItemCountPermanent(ItemDef item) => counts.TryGetValue(item.itemIndex, out int count) ? count : 0;
+        int Count(ItemIndex item) => counts.TryGetValue(item, out int count) ? count : 0;
+        public int GetItemCountPermanent(ItemDef item) => Count(item.itemIndex);
         public int GetItemCountEffective(ItemDef item) => GetItemCountPermanent(item);
         public void GiveItemPermanent(ItemDef item, int count) => counts[item.itemIndex] = GetItemCountPermanent(item) + count;
         public void RemoveItemPermanent(ItemDef item, int count) => counts[item.itemIndex] = System.Math.Max(0, GetItemCountPermanent(item) - count);
@@ -123,10 +120,9 @@ namespace RoR2
 
             public bool TryTransform(Inventory inventory, out int transformed)
             {
-                int count = inventory.counts.TryGetValue(originalItemIndex, out int held) ? held : 0;
-                transformed = System.Math.Min(count, maxToTransform);
-                inventory.counts[originalItemIndex] = count - transformed;
-                inventory.counts[newItemIndex] = (inventory.counts.TryGetValue(newItemIndex, out int had) ? had : 0) + transformed;
+                transformed = System.Math.Min(inventory.Count(originalItemIndex), maxToTransform);
+                inventory.counts[originalItemIndex] = inventory.Count(originalItemIndex) - transformed;
+                inventory.counts[newItemIndex] = inventory.Count(newItemIndex) + transformed;
                 return transformed > 0;
             }
         }
@@ -150,10 +146,9 @@ namespace RoR2
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public CharacterBody GetBody() => body;
 
-        public CharacterBody SpawnBody(Vector3 position)
+        public CharacterBody SpawnBody()
         {
             var bodyObject = new GameObject(name + "Body");
-            bodyObject.transform.position = position;
             body = bodyObject.AddComponent<CharacterBody>();
             body.master = this;
             bodyObject.AddComponent<CursedBookBodyBehavior>();
@@ -234,14 +229,7 @@ namespace RoR2.Items
                 inventory.GiveItemPermanent(die.consumedItemDef, 1);
                 inventory.GiveItemPermanent(die.cooldownItemDef, 1);
             }
-            var destination = zone.Destination();
-            var progression = DLC4ProgressionController.instance;
-            if (destination.cachedName == "champrush" && (Run.instance.GetEventFlag("ReaperBossDefeated") || progression && progression.ReaperBossDefeated))
-            {
-                Destroy(gameObject);
-                return true;
-            }
-            Run.instance.AdvanceStage(destination);
+            Run.instance.AdvanceStage(zone.Destination());
             return true;
         }
     }
@@ -253,13 +241,6 @@ namespace RoR2.UI
     {
         CursedBookBodyBehavior.SpellSlot spellSlot;
 
-        void Update() => On.RoR2.UI.CursedBookSpellSlotIcon.Chain(self =>
-        {
-            var image = self.GetComponent<Image>();
-            if (image && self.spellSlot != null)
-            {
-                image.color = self.spellSlot.isConsumed ? new Color(0.4f, 0.4f, 0.4f) : new Color(1f, 1f, 1f);
-            }
-        })(this);
+        void Update() => On.RoR2.UI.CursedBookSpellSlotIcon.Chain(self => { })(this);
     }
 }

@@ -34,14 +34,10 @@ namespace RoR2
             : SceneCatalog.FindSceneDef(SceneCatalog.mostRecentSceneDef.cachedName == "champrush" ? "ultima" : "champrush");
     }
 
-    public class SpawnCard : ScriptableObject
+    public class InteractableSpawnCard : ScriptableObject
     {
         public GameObject prefab;
-        internal GameObject Spawn(Vector3 position) => prefab ? Object.Instantiate(prefab, position, Quaternion.identity) : null;
-    }
-
-    public class InteractableSpawnCard : SpawnCard
-    {
+        internal GameObject Spawn(Vector3 position) => Object.Instantiate(prefab, position, Quaternion.identity);
     }
 
     public class PortalSpawner : MonoBehaviour

@@ -12,8 +12,6 @@ namespace UnityEngine
         public virtual string name { get; set; } = "";
 
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
-        public static bool operator ==(Object a, Object b) => a ? ReferenceEquals(a, b) : !b;
-        public static bool operator !=(Object a, Object b) => !(a == b);
 
         public static void DontDestroyOnLoad(Object o)
         {
@@ -53,27 +51,23 @@ namespace UnityEngine
             o.destroyed = true;
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            var source = original as GameObject ?? (original as Component).gameObject;
-            var map = new Dictionary<Object, Object>();
-            var clone = Clone(source, null, map);
-            clone.name = source.name + "(Clone)";
+            var clone = Clone(original, null);
+            clone.name = original.name + "(Clone)";
             clone.transform.position = position;
             clone.transform.rotation = rotation;
             clone.Sync();
-            return (T)map[original];
+            return clone;
         }
 
-        static GameObject Clone(GameObject source, Transform parent, Dictionary<Object, Object> map)
+        static GameObject Clone(GameObject source, Transform parent)
         {
             var clone = new GameObject(source.name) { layer = source.layer, activeSelf = source.activeSelf };
             clone.transform.parent = parent;
             clone.transform.localPosition = source.transform.localPosition;
             clone.transform.localRotation = source.transform.localRotation;
             clone.transform.localScale = source.transform.localScale;
-            map[source] = clone;
-            map[source.transform] = clone.transform;
             foreach (var c in source.components.Where(c => !(c is Transform)))
             {
                 var copy = (Component)c.MemberwiseClone();
@@ -81,11 +75,10 @@ namespace UnityEngine
                 copy.gameObject = clone;
                 copy.Cloned();
                 clone.components.Add(copy);
-                map[c] = copy;
             }
             foreach (var child in source.transform.children)
             {
-                Clone(child.gameObject, clone.transform, map);
+                Clone(child.gameObject, clone.transform);
             }
             return clone;
         }

@@ -50,17 +50,11 @@ namespace UnityEngine
         ParticleSystemScalingMode scaling = ParticleSystemScalingMode.Local;
 
         public bool isPlaying { get; private set; }
-        public bool isEmitting { get; private set; }
         public MainModule main => new MainModule { system = this };
         public EmissionModule emission => new EmissionModule { system = this };
 
-        public void Play(bool withChildren = true) => isPlaying = isEmitting = true;
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
-        {
-            isEmitting = false;
-            isPlaying = stopBehavior == ParticleSystemStopBehavior.StopEmitting && isPlaying;
-        }
+        public void Play(bool withChildren = true) => isPlaying = true;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying &= stopBehavior == ParticleSystemStopBehavior.StopEmitting;
 
         public struct MainModule
         {

@@ -58,7 +58,6 @@ namespace UnityEngine.Networking
 
     public class NetworkMessage
     {
-        public short msgType;
         public NetworkReader reader;
         public T ReadMessage<T>() where T : MessageBase, new()
         {
@@ -81,7 +80,7 @@ namespace UnityEngine.Networking
         {
             if (handlers.TryGetValue(msgType, out var handler))
             {
-                handler(new NetworkMessage { msgType = msgType, reader = new NetworkReader(bytes) });
+                handler(new NetworkMessage { reader = new NetworkReader(bytes) });
             }
         }
     }
@@ -101,13 +100,11 @@ namespace UnityEngine.Networking
             var writer = new NetworkWriter();
             msg.Serialize(writer);
             var bytes = writer.ToArray();
-            foreach (var client in allClients())
+            foreach (var client in new List<NetworkClient>(NetworkClient.allClients))
             {
                 client.Receive(msgType, bytes);
             }
             return true;
         }
-
-        static List<NetworkClient> allClients() => new List<NetworkClient>(NetworkClient.allClients);
     }
 }

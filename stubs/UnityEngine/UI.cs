@@ -43,8 +43,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        Sprite current;
-        public Sprite sprite { get => current; set { current = value; SetVerticesDirty(); } }
+        public Sprite sprite;
     }
 
     public abstract class BaseMeshEffect : MonoBehaviour
@@ -53,6 +52,5 @@ namespace UnityEngine.UI
         public bool IsActive() => isActiveAndEnabled;
         public abstract void ModifyMesh(VertexHelper vh);
         protected virtual void OnEnable() => graphic?.SetVerticesDirty();
-        protected virtual void OnDisable() => graphic?.SetVerticesDirty();
     }
 }
