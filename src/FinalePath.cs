@@ -3,10 +3,7 @@ using EntityStates.Interactables.MSObelisk;
 using EntityStates.Missions.ProvidenceBossEncounter;
 using RoR2;
 using System.Reflection;
-using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
 
 namespace WhereToDie

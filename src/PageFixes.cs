@@ -1,8 +1,4 @@
 using RoR2;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace WhereToDie

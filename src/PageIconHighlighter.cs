@@ -3,7 +3,6 @@ using RoR2.Items;
 using RoR2.UI;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,7 +3,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using System.IO;
-using System.Linq;
 
 namespace WhereToDie
 {

@@ -1,6 +1,5 @@
 using System.Linq;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
