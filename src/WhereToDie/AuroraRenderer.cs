@@ -44,7 +44,7 @@ namespace WhereToDie
                     : null;
                 if (!beam)
                 {
-                    WhereToDiePlugin.Log.LogError("'Beam' not found in " + ShrineAddress + "; the hallowed aurora is disabled.");
+                    WhereToDiePlugin.Log.LogError("'" + BeamName + "' not found in " + ShrineAddress + "; the hallowed aurora is disabled.");
                     return;
                 }
                 beamPrefab = beam.gameObject;
@@ -102,7 +102,7 @@ namespace WhereToDie
         }
 
         /// <summary>
-        /// True while the local player is carrying an unread Book of Reincarnation.
+        /// True while the local player is carrying an unused Page of Reincarnation.
         /// </summary>
         internal static bool LocalPlayerHasUnusedPage()
         {

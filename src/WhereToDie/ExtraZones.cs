@@ -163,7 +163,7 @@ namespace WhereToDie
 
         private static void CreateZone(string name, Vector3 position, float radius, float floorY, string message, bool tube = false)
         {
-            SceneDef place = SceneCatalog.FindSceneDef("champrush");
+            SceneDef place = SceneCatalog.FindSceneDef(PageFixes.ThresholdScene);
             if (!place || (place.requiredExpansion && !Run.instance.IsExpansionEnabled(place.requiredExpansion)))
             {
                 WhereToDiePlugin.Log.LogWarning("The Soulbound Threshold isn't available in this run.");
